@@ -111,8 +111,8 @@ namespace WebInstaller
 
                 install.Start();
                 install.WaitForExit();
-                // success to install
-                return true;
+                // msiexec succeeded: 0, or 3010/1641 when a restart is needed
+                return install.ExitCode == 0 || install.ExitCode == 3010 || install.ExitCode == 1641;
             }
             catch (Exception)
             {
